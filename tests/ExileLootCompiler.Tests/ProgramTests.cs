@@ -75,19 +75,15 @@ namespace com.elvetec.lootcompiler
         }
 
         [Theory]
-        [InlineData(0, "No parameters specified.")]
-        [InlineData(2, "Usage: \"<item group file>\" \"<loot table file>\" \"<output file>\"")]
-        [InlineData(3, "Item group file not found: {0}")]
-        [InlineData(4, "Loot table file not found: {0}")]
-        public void ArgumentChecks_PrintTheirMessageAndAskForAKey(int mode, string expected)
+        [InlineData(new string[0], "No parameters specified.")]
+        [InlineData(new[] { "existing", "existing" }, "Usage: \"<item group file>\" \"<loot table file>\" \"<output file>\"")]
+        [InlineData(new[] { "missing", "existing", "output" }, "Item group file not found: {0}")]
+        [InlineData(new[] { "existing", "missing", "output" }, "Loot table file not found: {0}")]
+        public void ArgumentChecks_PrintTheirMessageAndAskForAKey(string[] arguments, string expected)
         {
             string existing = WriteTemp(">A\n1, a\n");
             string missing = existing + ".missing";
-            string[] args =
-                mode == 0 ? new string[0] :
-                mode == 2 ? new[] { existing, existing } :
-                mode == 3 ? new[] { missing, existing, existing + ".out" } :
-                new[] { existing, missing, existing + ".out" };
+            string[] args = arguments.Select(a => a == "missing" ? missing : a == "output" ? existing + ".out" : existing).ToArray();
 
             string output = RunProgram(args);
 
@@ -141,11 +137,12 @@ namespace com.elvetec.lootcompiler
             {
                 Console.SetOut(console);
             }
+            string warnings = printed.ToString();
 
-            Assert.Contains("Warning! The items of group Big resolve to more than 300 (301) combinations.", printed.ToString());
-            Assert.Contains("Warning! The item groups of loot table Many resolve to more than 300 (301) combinations.", printed.ToString());
-            Assert.DoesNotContain("Exact", printed.ToString());
-            Assert.DoesNotContain("Enough", printed.ToString());
+            Assert.Contains("Warning! The items of group Big resolve to more than 300 (301) combinations.", warnings);
+            Assert.Contains("Warning! The item groups of loot table Many resolve to more than 300 (301) combinations.", warnings);
+            Assert.DoesNotContain("Exact", warnings);
+            Assert.DoesNotContain("Enough", warnings);
             string config = File.ReadAllText(output);
             Assert.Equal(301, Entries(config, "Big").Length);
             Assert.Equal(301, Entries(config, "Many").Length);
