@@ -175,7 +175,7 @@ namespace com.elvetec.lootcompiler
                 foreach (string name in group.Keys)
                 {
                     probability = group[name];
-                    output += string.Format("\t\t\t{0,-" + width.ToString() + "} = {1:0.00}%\n", name, (double)((double)probability * 100.0f / (double)totalProbability));
+                    output += string.Format("\t\t\t{0,-" + width.ToString() + "} = {1:0.00}%\n", name, (double)probability * 100.0f / totalProbability);
                 }
                 output += "\t\t*/\n";
 
@@ -221,7 +221,7 @@ namespace com.elvetec.lootcompiler
                 foreach (string name in group.Keys)
                 {
                     probability = group[name];
-                    output += string.Format("\t\t\t{0,-" + width.ToString() + "} = {1:0.00}%\n", name, (double)((double)probability * 100.0f / (double)totalProbability));
+                    output += string.Format("\t\t\t{0,-" + width.ToString() + "} = {1:0.00}%\n", name, (double)probability * 100.0f / totalProbability);
                 }
                 output += "\t\t*/\n";
 
