@@ -135,8 +135,8 @@ namespace com.elvetec.lootcompiler
         public static void ExportConfig(string outputFile)
         {
             string output = "";
-            string tmp;
-            List<String> l;
+            string quotedNames;
+            List<String> names;
             Dictionary<string, int> group;
 
             int probability;
@@ -149,7 +149,7 @@ namespace com.elvetec.lootcompiler
             output += "\t{\n";
             foreach (string id in lootTables.Keys)
             {
-                l = new List<string>();
+                names = new List<string>();
                 group = lootTables[id];
                 totalProbability = 0;
                 width = 0;
@@ -159,14 +159,14 @@ namespace com.elvetec.lootcompiler
                     totalProbability += probability;
                     width = Math.Max(width, name.Length);
                     for (int i = 0; i < probability; i++)
-                        l.Add(name);
+                        names.Add(name);
                 }
-                l.Shuffle<String>();
+                names.Shuffle<String>();
 
-                if (l.Count > 300)
+                if (names.Count > 300)
                 {
                     Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine("Warning! The item groups of loot table {0} resolve to more than 300 ({1}) combinations. This can be bad for performance. Consider using lower spawn chances.", id, l.Count);
+                    Console.WriteLine("Warning! The item groups of loot table {0} resolve to more than 300 ({1}) combinations. This can be bad for performance. Consider using lower spawn chances.", id, names.Count);
                     Console.ForegroundColor = ConsoleColor.Gray;
                 }
 
@@ -179,14 +179,14 @@ namespace com.elvetec.lootcompiler
                 }
                 output += "\t\t*/\n";
 
-                tmp = "";
-                foreach (string s in l)
+                quotedNames = "";
+                foreach (string s in names)
                 {
-                    if (tmp != "")
-                        tmp += ", ";
-                    tmp += "\"" + s + "\"";
+                    if (quotedNames != "")
+                        quotedNames += ", ";
+                    quotedNames += "\"" + s + "\"";
                 }
-                output += "\t\t" + id + "[] = {" + tmp + "};\n";
+                output += "\t\t" + id + "[] = {" + quotedNames + "};\n";
             }
 
             output += "\t};\n";
@@ -195,7 +195,7 @@ namespace com.elvetec.lootcompiler
             output += "\t{\n";
             foreach (string id in itemGroups.Keys)
             {
-                l = new List<string>();
+                names = new List<string>();
                 group = itemGroups[id];
                 totalProbability = 0;
                 width = 0;
@@ -205,14 +205,14 @@ namespace com.elvetec.lootcompiler
                     totalProbability += probability;
                     width = Math.Max(width, name.Length);
                     for (int i = 0; i < probability; i++)
-                        l.Add(name);
+                        names.Add(name);
                 }
-                l.Shuffle<String>();
+                names.Shuffle<String>();
 
-                if (l.Count > 300)
+                if (names.Count > 300)
                 {
                     Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine("Warning! The items of group {0} resolve to more than 300 ({1}) combinations. This can be bad for performance. Consider using lower spawn chances.", id, l.Count);
+                    Console.WriteLine("Warning! The items of group {0} resolve to more than 300 ({1}) combinations. This can be bad for performance. Consider using lower spawn chances.", id, names.Count);
                     Console.ForegroundColor = ConsoleColor.Gray;
                 }
 
@@ -225,14 +225,14 @@ namespace com.elvetec.lootcompiler
                 }
                 output += "\t\t*/\n";
 
-                tmp = "";
-                foreach (string s in l)
+                quotedNames = "";
+                foreach (string s in names)
                 {
-                    if (tmp != "")
-                        tmp += ", ";
-                    tmp += "\"" + s + "\"";
+                    if (quotedNames != "")
+                        quotedNames += ", ";
+                    quotedNames += "\"" + s + "\"";
                 }
-                output += "\t\t" + id + "[] = {" + tmp + "};\n";
+                output += "\t\t" + id + "[] = {" + quotedNames + "};\n";
             }
 
             output += "\t};\n";
